@@ -173,8 +173,8 @@ namespace OpaqueTaskbar
                 if (m.Msg == API.WM_TaskbarCreated)
                 {
                     // The TaskbarCreated message means the taskbars were rebuilt and the old
-                    // handles are stale. Because of that, the theme is not reapplied in this
-                    // branch.
+                    // handles are stale. They are found again here, so that the theme reapplied
+                    // below reaches the new taskbars.
                     API.FindTaskbars();
 
                     // If Tray Icon is not disabled, then merely making it invisible and then visible will re-create the Tray Icon.
@@ -187,7 +187,7 @@ namespace OpaqueTaskbar
                         trayIcon.Visible = true;
                     }
                 }                
-                else if (TaskbarTransparencyMustBeDisabled)
+                if (TaskbarTransparencyMustBeDisabled)
                 {
                     // Reset the Theme
                     API.DisableTaskbarTransparency();
