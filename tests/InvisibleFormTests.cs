@@ -71,7 +71,8 @@ namespace OpaqueTaskbar.Tests
         [Fact]
         public void StartWithoutTrayMakesEveryTaskbarOpaqueAndPolls()
         {
-            Start(true, Main, Other, Second);
+            Desktop(Main, Other, Second);
+            Host();
             string exe = Path.Combine(Path.GetDirectoryName(typeof(API).Assembly.Location), "OpaqueTaskbar.exe");
             Process program = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" /NoTray") { UseShellExecute = false });
             try
